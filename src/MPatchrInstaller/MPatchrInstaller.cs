@@ -296,7 +296,7 @@ namespace MPatchrInstaller
 
         private void enButton_Click(object sender, EventArgs e)
         {
-            System.Globalization.CultureInfo customCulture = System.Globalization.CultureInfo.GetCultureInfo("en-EN");
+            System.Globalization.CultureInfo customCulture = System.Globalization.CultureInfo.GetCultureInfo("en-US");
             System.Threading.Thread.CurrentThread.CurrentUICulture = customCulture;
             Properties.strings.Culture = customCulture;
             controlTextExtender1.EndInit();

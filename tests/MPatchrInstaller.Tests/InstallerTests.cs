@@ -148,6 +148,31 @@ namespace MPatchrInstaller.Tests
             Assert.IsTrue(install.Enabled);
         }
 
+        [Test]
+        public void LanguageButtonsSwitchTheTexts()
+        {
+            Open();
+            Button install = Get<Button>("InstallButton");
+            Get<Button>("jpButton").PerformClick();
+            Assert.AreEqual("最新バージョンをインストール", install.Text);
+            Assert.AreEqual("待機中", Status);
+            Assert.AreEqual("MCN が起動していません。\nMCN を起動してください。\n", strings.mcn_notrunning);
+            Get<Button>("ruButton").PerformClick();
+            Assert.AreEqual("Установить текущую версию", install.Text);
+            Assert.AreEqual("Ожидание", Status);
+            Get<Button>("enButton").PerformClick();
+            Assert.AreEqual("Install Current Version", install.Text);
+            Assert.AreEqual("Idle", Status);
+        }
+
+        [Test]
+        public void AboutShowsTheFullCredits()
+        {
+            Open();
+            Get<Button>("about_button").PerformClick();
+            CollectionAssert.AreEqual(new[] { strings.credit_full }, messages);
+        }
+
         // The form as Program creates it, shown, with a timer that closes each message box it opens and keeps its text.
         void Open(params string[] args)
         {
