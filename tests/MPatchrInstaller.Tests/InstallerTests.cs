@@ -174,9 +174,9 @@ namespace MPatchrInstaller.Tests
         }
 
         // The form as Program creates it, shown, with a timer that closes each message box it opens and keeps its text.
-        void Open(params string[] args)
+        void Open()
         {
-            form = new MPatchrInstaller(args);
+            form = new MPatchrInstaller(new string[0]);
             form.Show();
             System.Windows.Forms.Timer closer = new System.Windows.Forms.Timer { Interval = 100 };
             closer.Tick += delegate
