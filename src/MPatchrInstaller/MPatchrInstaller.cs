@@ -180,11 +180,20 @@ namespace MPatchrInstaller
         private async Task InstallAsync(bool quitWhenDOne = false, string betaBranch = "")
         {
             setButton(false);
-            using (WebClient versionWebClient = new WebClient())
+            try
             {
-                string latestVersion = versionWebClient.DownloadString("http://www.patch-host.example/api/MPatchr/version?uuid=INSTL&ver=9999");
-                latestVersion = latestVersion.Replace("\n", "").Replace("\r", "").Trim();
-                int version = int.Parse(latestVersion.Split(',')[1]);
+                using (WebClient versionWebClient = new WebClient())
+                {
+                    string latestVersion = versionWebClient.DownloadString("http://www.patch-host.example/api/MPatchr/version?uuid=INSTL&ver=9999");
+                    latestVersion = latestVersion.Replace("\n", "").Replace("\r", "").Trim();
+                    int version = int.Parse(latestVersion.Split(',')[1]);
+                }
+            }
+            catch (Exception e)
+            {
+                MessageBox.Show(Properties.strings.status_patch_failed + e.Message);
+                setButton(true);
+                return;
             }
             System.Diagnostics.Process proc = getRunningMCN();
             if (proc == null)

@@ -129,7 +129,7 @@ namespace MPatchrInstaller.Tests
         }
 
         [Test]
-        public void InstallStopsWithoutOneRunningGameOrWithoutTheLoader()
+        public void InstallStopsWithoutOneRunningGameTheLoaderOrTheHost()
         {
             Open();
             Button install = Get<Button>("InstallButton");
@@ -145,6 +145,13 @@ namespace MPatchrInstaller.Tests
             Pump(() => Process.GetProcessesByName("McnCraft").Length == 1);
             typeof(MPatchrInstaller).GetMethod("InstallAsync", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { false, "missing" });
             Pump(() => Status == "Install fail");
+            Assert.IsTrue(install.Enabled);
+
+            IWebProxy proxy = WebRequest.DefaultWebProxy;
+            WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:1");
+            install.PerformClick();
+            WebRequest.DefaultWebProxy = proxy;
+            StringAssert.StartsWith(strings.status_patch_failed, messages[messages.Count - 1]);
             Assert.IsTrue(install.Enabled);
         }
 
