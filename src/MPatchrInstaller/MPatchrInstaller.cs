@@ -148,7 +148,7 @@ namespace MPatchrInstaller
                         await client.DownloadFileTaskAsync("http://www.patch-host.example/MPatchr/PatchLoader" + betaBranch + ".dll", loaderPath);
                     }
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                     return false;
                 }
@@ -203,26 +203,14 @@ namespace MPatchrInstaller
             }
             string runDir = Path.GetDirectoryName(proc.MainModule.FileName);
             string targetDir = Path.Combine(runDir, Path.Combine("McnCraft_Data", "Mono"));
-            string targetDir2 = Path.Combine(runDir, Path.Combine("McnCraft_Data", "Plugins"));
             updateStatus(Properties.strings.status_kill_mcn);
             proc.Kill();
             proc.WaitForExit();
             System.Threading.Thread.Sleep(100);
             string targetLoaderPath = Path.Combine(targetDir, "__Internal.dll");
-            string harmony = Path.Combine(runDir, "0Harmony.dll");
-
-            string mainPath = Path.Combine(runDir, "MPatchrMain.dll");
-            string jsonPath = Path.Combine(runDir, "mpch.json");
-            string discordPath = Path.Combine(runDir, "discord-rpc.dll");
-            string speexPath = Path.Combine(runDir, "NSpeex.dll");
-            string cscorePath = Path.Combine(runDir, "CSCore.dll");
             string legacyPath = Path.Combine(runDir, "DbgHelp.dll");
-            string shortcutPath = Path.Combine(runDir, "McnCraft_VR.lnk");
-            string vrPath = Path.Combine(runDir, "vr.dll");
-            string oldVrPath = Path.Combine(targetDir2, "openvr_api.dll");
             try
             {
-
                 if (!await downloadExtraFilesAsync(betaBranch, true, targetLoaderPath))
                 {
                     updateStatus("Install fail");
