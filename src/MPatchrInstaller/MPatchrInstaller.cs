@@ -48,7 +48,7 @@ namespace MPatchrInstaller
             if (proc == null) return;
             string runDir = Path.GetDirectoryName(proc.MainModule.FileName);
             string targetDir = Path.Combine(runDir, Path.Combine("McnCraft_Data", "Mono"));
-            string targetDir2 = Path.Combine(runDir, Path.Combine("McnCraft_Data", "Plugins"));
+            string pluginsDir = Path.Combine(runDir, Path.Combine("McnCraft_Data", "Plugins"));
 
             // Stop the process
             proc.Kill();
@@ -63,7 +63,7 @@ namespace MPatchrInstaller
             string legacyPath = Path.Combine(runDir, "DbgHelp.dll");
             string shortcutPath = Path.Combine(runDir, "McnCraft_VR.lnk");
             string vrPath = Path.Combine(runDir, "vr.dll");
-            string oldVrPath = Path.Combine(targetDir2, "openvr_api.dll");
+            string oldVrPath = Path.Combine(pluginsDir, "openvr_api.dll");
             try
             {
                 if (File.Exists(targetLoaderPath))
@@ -177,7 +177,7 @@ namespace MPatchrInstaller
             UninstallButton.Enabled = status;
         }
 
-        private async Task InstallAsync(bool quitWhenDOne = false, string betaBranch = "")
+        private async Task InstallAsync(bool quitWhenDone = false, string betaBranch = "")
         {
             setButton(false);
             try
@@ -232,7 +232,7 @@ namespace MPatchrInstaller
             updateStatus(Properties.strings.status_patch_success);
             setButton(true);
 
-            if (quitWhenDOne)
+            if (quitWhenDone)
             {
                 Application.Exit();
             }
@@ -281,7 +281,7 @@ namespace MPatchrInstaller
             }
         }
 
-        private void button1_Click(object sender, EventArgs e)
+        private void about_button_Click(object sender, EventArgs e)
         {
             MessageBox.Show(Properties.strings.credit_full);
         }
@@ -405,7 +405,7 @@ namespace MPatchrInstaller
             this.about_button.Name = "about_button";
             this.controlTextExtender1.SetResourceKey(this.about_button, "about_button");
             this.about_button.UseVisualStyleBackColor = true;
-            this.about_button.Click += new System.EventHandler(this.button1_Click);
+            this.about_button.Click += new System.EventHandler(this.about_button_Click);
             // 
             // enButton
             // 
